@@ -70,6 +70,7 @@ namespace CollabFabRH
         private readonly Button _restoreButton;
         private readonly Label _statusLabel;
         private readonly CollabFabWebSocketClient _client;
+        private readonly PanelSettings _settings;
         private string _curoboUrlValue;
         private string _secondCuroboUrlValue;
         private string _designerNameValue;
@@ -172,29 +173,43 @@ namespace CollabFabRH
             _selectedRobotKeyValue = 1;
             _selectedRobotOffsetValue = -273;
             _otherRobotOffsetValue = -155;
-            _urlTextBox = new TextBox { Text = "wss://sync.example" };
+            // Saved settings replace each default they hold; a missing or unreadable file keeps them.
+            _settings = PanelSettings.Load() ?? new PanelSettings();
+            _curoboUrlValue = _settings.CuroboUrl ?? _curoboUrlValue;
+            _secondCuroboUrlValue = _settings.SecondCuroboUrl ?? _secondCuroboUrlValue;
+            _designerNameValue = _settings.DesignerName ?? _designerNameValue;
+            _designerColorValue = _settings.DesignerColorArgb is int argb ? Color.FromArgb(argb) : _designerColorValue;
+            _previewDimensionsValue = [_settings.PreviewWidth ?? _previewDimensionsValue[0], _settings.PreviewDepth ?? _previewDimensionsValue[1], _settings.PreviewHeight ?? _previewDimensionsValue[2]];
+            _previewOriginValue = new(_settings.PreviewOriginX ?? _previewOriginValue.X, _settings.PreviewOriginY ?? _previewOriginValue.Y, _settings.PreviewOriginZ ?? _previewOriginValue.Z);
+            _startValue = [_settings.Start ?? _startValue[0]];
+            _curoboScaleValue = _settings.CuroboScale ?? _curoboScaleValue;
+            _visualScaleValue = _settings.VisualScale ?? _visualScaleValue;
+            _visualizeValue = _settings.Visualize ?? _visualizeValue;
+            _broadcastRobotSimValue = _settings.BroadcastRobotSim ?? _broadcastRobotSimValue;
+            _showRemovedValue = _settings.ShowRemoved ?? _showRemovedValue;
+            _selectedRobotKeyValue = _settings.SelectedRobotKey ?? _selectedRobotKeyValue;
+            _selectedRobotOffsetValue = _settings.SelectedRobotOffset ?? _selectedRobotOffsetValue;
+            _otherRobotOffsetValue = _settings.OtherRobotOffset ?? _otherRobotOffsetValue;
+            _urlTextBox = new TextBox { Text = _settings.WebSocketUrl ?? "wss://sync.example" };
             _curoboCallUrl = new TextBox { Text = _curoboUrlValue };
             _secondCuroboCallUrl = new TextBox { Text = _secondCuroboUrlValue };
             _designerTextBox = new TextBox { Text = _designerNameValue };
-            // Must stay the same colour as _designerColorValue; the picker's ValueChanged does not
-            // fire on this assignment, so the two would disagree until the user picks again.
-            _designerColorPicker = new ColorPicker { Value = Eto.Drawing.Colors.Turquoise };
+            // Starts from _designerColorValue; the picker's ValueChanged handler is not attached yet.
+            _designerColorPicker = new ColorPicker { Value = Eto.Drawing.Color.FromArgb(_designerColorValue.ToArgb()) };
             _previewWidthStepper = new NumericStepper { Value = _previewDimensionsValue[0], Increment = 10, DecimalPlaces = 0 };
             _previewDepthStepper = new NumericStepper { Value = _previewDimensionsValue[1], Increment = 10, DecimalPlaces = 0 };
             _previewHeightStepper = new NumericStepper { Value = _previewDimensionsValue[2], Increment = 10, DecimalPlaces = 0 };
             _previewOriginXStepper = new NumericStepper { Value = _previewOriginValue.X, Increment = 10, DecimalPlaces = 0 };
             _previewOriginYStepper = new NumericStepper { Value = _previewOriginValue.Y, Increment = 10, DecimalPlaces = 0 };
             _previewOriginZStepper = new NumericStepper { Value = _previewOriginValue.Z, Increment = 10, DecimalPlaces = 0 };
-            // Starts unchecked, matching _visualizeValue's default of false.
-            _visualizeCheckBox = new CheckBox { Checked = false };
-            _startStepper = new NumericStepper { Value = 0, Increment = 0.1, DecimalPlaces = 2 };
-            _curoboScaleStepper = new NumericStepper { Value = 0.001, Increment = 0.001, DecimalPlaces = 3 };
-            _visualScaleStepper = new NumericStepper { Value = 1.0, Increment = 0.1, DecimalPlaces = 2 };
+            _visualizeCheckBox = new CheckBox { Checked = _visualizeValue };
+            _startStepper = new NumericStepper { Value = _startValue[0], Increment = 0.1, DecimalPlaces = 2 };
+            _curoboScaleStepper = new NumericStepper { Value = _curoboScaleValue, Increment = 0.001, DecimalPlaces = 3 };
+            _visualScaleStepper = new NumericStepper { Value = _visualScaleValue, Increment = 0.1, DecimalPlaces = 2 };
             _selectedRobotOffsetStepper = new NumericStepper { Value = _selectedRobotOffsetValue, Increment = 10, DecimalPlaces = 0 };
             _otherRobotOffsetStepper = new NumericStepper { Value = _otherRobotOffsetValue, Increment = 10, DecimalPlaces = 0 };
-            // Starts checked to match _broadcastRobotSimValue, which defaults to true.
-            _broadcastRobotSimCheckBox = new CheckBox { Checked = true };
-            _showRemovedCheckBox = new CheckBox { Checked = false };
+            _broadcastRobotSimCheckBox = new CheckBox { Checked = _broadcastRobotSimValue };
+            _showRemovedCheckBox = new CheckBox { Checked = _showRemovedValue };
             _connectButton = new Button { Text = "Connect" };
             _submitButton = new Button { Text = "Submit", Enabled = false };
             _deleteButton = new Button { Text = "Delete", Enabled = false };
@@ -208,8 +223,8 @@ namespace CollabFabRH
             _robotKeyDropDown.Items.Add(robotOptionFirst);
             _robotKeyDropDown.Items.Add(robotOptionSecond);
             // Set before the handler is attached, so _selectedRobotKeyValue keeps its initialised
-            // value of 1 and does not come from this change.
-            _robotKeyDropDown.SelectedIndex = 1;
+            // value and does not come from this change.
+            _robotKeyDropDown.SelectedIndex = _selectedRobotKeyValue;
             // Handlers are attached after every control has its starting value, so building the
             // controls does not overwrite the backing fields.
             _curoboCallUrl.TextChanged += OnCuroboUrlChanged;
@@ -359,10 +374,34 @@ namespace CollabFabRH
                 _deleteButton.Click -= OnDeleteButtonClick;
                 _restoreButton.Click -= OnRestoreButtonClick;
                 _client.ConnectionChanged -= OnConnectionChanged;
+                SaveSettings();
                 // The panel owns the client it created and disposes it here.
                 _client.Dispose();
             }
             base.Dispose(disposing);
+        }
+        /// <summary>
+        /// Writes the current values; those the panel has no control for go back as they were loaded.
+        /// </summary>
+        private void SaveSettings()
+        {
+            _settings.WebSocketUrl = _urlTextBox.Text;
+            _settings.DesignerName = DesignerName;
+            _settings.DesignerColorArgb = DesignerColor.ToArgb();
+            (_settings.PreviewWidth, _settings.PreviewDepth, _settings.PreviewHeight) = (_previewDimensionsValue[0], _previewDimensionsValue[1], _previewDimensionsValue[2]);
+            (_settings.PreviewOriginX, _settings.PreviewOriginY, _settings.PreviewOriginZ) = (_previewOriginValue.X, _previewOriginValue.Y, _previewOriginValue.Z);
+            _settings.CuroboUrl = CuroboUrl;
+            _settings.SecondCuroboUrl = SecondCuroboUrl;
+            _settings.SelectedRobotKey = SelectedRobotKey;
+            _settings.Visualize = Visualize;
+            _settings.BroadcastRobotSim = BroadcastRobotSim;
+            _settings.ShowRemoved = ShowRemoved;
+            _settings.SelectedRobotOffset = SelectedRobotOffset;
+            _settings.OtherRobotOffset = OtherRobotOffset;
+            _settings.Start = _startValue[0];
+            _settings.CuroboScale = CuroboScale;
+            _settings.VisualScale = VisualScale;
+            _settings.Save();
         }
         private void OnDeleteButtonClick(object sender, EventArgs e)
         {

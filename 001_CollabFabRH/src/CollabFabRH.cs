@@ -4,7 +4,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
 using Rhino.Input;
-using Rhino.Input.Custom;
 using Rhino.PlugIns;
 using Rhino.Runtime;
 using Rhino.UI;

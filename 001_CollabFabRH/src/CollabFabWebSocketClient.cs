@@ -861,7 +861,7 @@ namespace CollabFabRH
                     }
                     Panel?.CuroboCommunicator?.CallCurobo(updatedUnits);
                 }
-                else if (Panel?.CuroboCommunicator?.CallCurobo(updatedUnits) == Reachability.Local)
+                else if (Panel?.CuroboCommunicator?.CallCurobo(updatedUnits) == Reachability.Reachable)
                 {
                     LastPreview = ClonePreviewForSubmission(updatedUnits.LastOrDefault());
                 }
