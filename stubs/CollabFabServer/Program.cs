@@ -7,12 +7,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using CollabFab;
 using Newtonsoft.Json;
-using WebSocketSharp;
-using WebSocketSharp.Server;
 
 namespace CollabFabServer
 {
@@ -39,88 +39,105 @@ namespace CollabFabServer
         /// </summary>
         public Dictionary<Guid, Unit> Units { get; } = new();
 
-        private readonly HttpServer _server;
-
-        public SyncServer(int port)
-        {
-            _server = new HttpServer(IPAddress.Loopback, port);
-            _server.AddWebSocketService<SyncSession>("/", session => session.Units = Units);
-            _server.OnPost += (_, e) => Plan(e.Request, e.Response);
-            _server.Start();
-        }
-
-        public void Dispose() => _server.Stop();
+        private readonly HttpListener _listener = new();
+        private readonly List<WebSocket> _clients = new();
 
         /// <summary>
-        /// A target is reachable when its position, times curobo_scale, lies within Reach of the base;
-        /// the motion starts at the request's start and turns the first joint toward each target.
+        /// Built on .NET's HttpListener: WebSocketSharp's server drops a session whose first message
+        /// comes in while it opens (it calls Delegate.BeginInvoke, which .NET 8 does not support).
         /// </summary>
-        private static void Plan(WebSocketSharp.Net.HttpListenerRequest request, WebSocketSharp.Net.HttpListenerResponse response)
+        public SyncServer(int port)
         {
-            CuroboCall? call;
-            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-            {
-                try { call = CuroboCall.FromJson(reader.ReadToEnd()); }
-                catch (JsonException) { call = null; }
-            }
-            var targets = call?.Targets?.Select(t => t.ToArray()).ToArray();
-            if (call?.MessageType != MessageType.CuroboCall || targets is null || targets.Any(t => t.Length < 3))
-            {
-                response.StatusCode = 400;
-                response.Close();
-                return;
-            }
-            var scale = call.CuroboScale ?? 1.0;
-            var start = call.Start?.ToArray() ?? Array.Empty<double>();
-            var motion = new List<double[]> { start };
-            var reachable = true;
-            foreach (var target in targets)
-            {
-                double x = target[0] * scale, y = target[1] * scale, z = target[2] * scale;
-                reachable &= Math.Sqrt(x * x + y * y + z * z) <= Reach;
-                var joints = start.ToArray();
-                if (joints.Length > 0) joints[0] = Math.Atan2(y, x);
-                motion.Add(joints);
-            }
-            var body = Encoding.UTF8.GetBytes(CuroboCall.ComputeResponse(motion, reachable ? Reachability.Reachable : Reachability.Unreachable).ToJson(false));
-            response.ContentType = "application/json";
-            response.ContentLength64 = body.Length;
-            response.OutputStream.Write(body, 0, body.Length);
-            response.Close();
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            _listener.Start();
+            Task.Run(Accept);
         }
-    }
 
-    public class SyncSession : WebSocketBehavior
-    {
-        internal Dictionary<Guid, Unit> Units = null!;
-
-        protected override void OnMessage(MessageEventArgs e)
+        /// <summary>
+        /// Stops listening and drops every client, as a server that goes away does.
+        /// </summary>
+        public void Dispose()
         {
-            var message = Message.FromJson(e.Data);
+            _listener.Close();
+            lock (_clients) _clients.ForEach(c => c.Abort());
+        }
+
+        private async Task Accept()
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException) { return; }
+                _ = Task.Run(() => context.Request.IsWebSocketRequest ? Session(context) : Task.Run(() => Plan(context)));
+            }
+        }
+
+        private async Task Session(HttpListenerContext context)
+        {
+            var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+            lock (_clients) _clients.Add(socket);
+            try
+            {
+                var buffer = new byte[1 << 16];
+                while (true)
+                {
+                    using var data = new MemoryStream();
+                    WebSocketReceiveResult result;
+                    do
+                    {
+                        result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                        data.Write(buffer, 0, result.Count);
+                    }
+                    while (!result.EndOfMessage);
+                    if (result.MessageType == WebSocketMessageType.Close)
+                    {
+                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
+                        return;
+                    }
+                    Receive(socket, Encoding.UTF8.GetString(data.ToArray()));
+                }
+            }
+            catch (Exception e) when (e is WebSocketException || e is ObjectDisposedException)
+            {
+            }
+            finally
+            {
+                lock (_clients) _clients.Remove(socket);
+            }
+        }
+
+        private void Receive(WebSocket sender, string json)
+        {
+            var message = Message.FromJson(json);
             if (message is null) return;
             var units = message.Units?.Where(u => u is not null).ToArray() ?? Array.Empty<Unit>();
+            // A client asks for all units as it opens. WebSocketSharp's client (the plug-in's) throws
+            // PlatformNotSupportedException on .NET 8 when a message comes in before its OnOpen
+            // handlers return (it calls Delegate.BeginInvoke), so the answer waits a moment.
+            if (message.Type == MessageType.GetAllUnits) Thread.Sleep(100);
             lock (Units)
             {
                 switch (message.Type)
                 {
                 case MessageType.GetAllUnits:
-                    Send(Reply(MessageType.GetAllUnits, Units.Values));
+                    Send(sender, Reply(MessageType.GetAllUnits, Units.Values));
                     break;
                 case MessageType.Submit:
                 case MessageType.FinalizationModification:
                     foreach (var unit in units) Units[unit.Guid] = unit;
-                    Sessions.Broadcast(Reply(message.Type == MessageType.Submit ? MessageType.FinalizationCreate : message.Type, units));
+                    SendToAll(Reply(message.Type == MessageType.Submit ? MessageType.FinalizationCreate : message.Type, units), null);
                     break;
                 case MessageType.remove:
                 case MessageType.Restore:
                     var kept = units.Where(u => Units.ContainsKey(u.Guid)).Select(u => Mark(Units[u.Guid], u, message.Type == MessageType.remove)).ToArray();
-                    Sessions.Broadcast(Reply(message.Type == MessageType.remove ? MessageType.FinalizationDeletion : MessageType.Restore, kept));
+                    SendToAll(Reply(message.Type == MessageType.remove ? MessageType.FinalizationDeletion : MessageType.Restore, kept), null);
                     break;
                 case MessageType.PreviewModification:
-                    Sessions.Broadcast(e.Data);
+                    SendToAll(json, null);
                     break;
                 default:
-                    foreach (var id in Sessions.ActiveIDs.Where(id => id != ID)) Sessions.SendTo(e.Data, id);
+                    SendToAll(json, sender);
                     break;
                 }
             }
@@ -147,5 +164,59 @@ namespace CollabFabServer
 
         private static string Reply(MessageType type, IEnumerable<Unit> units) =>
             new Message { Type = type, Units = units.ToArray() }.ToJson(false);
+
+        private void SendToAll(string json, WebSocket? except)
+        {
+            WebSocket[] clients;
+            lock (_clients) clients = _clients.Where(c => c != except).ToArray();
+            foreach (var client in clients) Send(client, json);
+        }
+
+        private static void Send(WebSocket client, string json)
+        {
+            try
+            {
+                lock (client) client.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
+            }
+            catch (Exception e) when (e is WebSocketException || e is ObjectDisposedException)
+            {
+            }
+        }
+
+        /// <summary>
+        /// A target is reachable when its position, times curobo_scale, lies within Reach of the base;
+        /// the motion starts at the request's start and turns the first joint toward each target.
+        /// </summary>
+        private static void Plan(HttpListenerContext context)
+        {
+            CuroboCall? call;
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+            {
+                try { call = CuroboCall.FromJson(reader.ReadToEnd()); }
+                catch (JsonException) { call = null; }
+            }
+            var targets = call?.Targets?.Select(t => t.ToArray()).ToArray();
+            var response = context.Response;
+            if (context.Request.HttpMethod != "POST" || call?.MessageType != MessageType.CuroboCall || targets is null || targets.Any(t => t.Length < 3))
+            {
+                response.StatusCode = 400;
+                response.Close();
+                return;
+            }
+            var scale = call.CuroboScale ?? 1.0;
+            var start = call.Start?.ToArray() ?? Array.Empty<double>();
+            var motion = new List<double[]> { start };
+            var reachable = true;
+            foreach (var target in targets)
+            {
+                double x = target[0] * scale, y = target[1] * scale, z = target[2] * scale;
+                reachable &= Math.Sqrt(x * x + y * y + z * z) <= Reach;
+                var joints = start.ToArray();
+                if (joints.Length > 0) joints[0] = Math.Atan2(y, x);
+                motion.Add(joints);
+            }
+            response.ContentType = "application/json";
+            response.Close(Encoding.UTF8.GetBytes(CuroboCall.ComputeResponse(motion, reachable ? Reachability.Reachable : Reachability.Unreachable).ToJson(false)), false);
+        }
     }
 }
