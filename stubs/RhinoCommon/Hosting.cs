@@ -192,7 +192,7 @@ namespace Rhino.Hosting
     }
   }
 
-  public class HeadlessHandler : DispatchProxy
+  internal class HeadlessHandler : DispatchProxy
   {
     /// <summary>
     /// A control starts enabled and visible, as on a real platform.
