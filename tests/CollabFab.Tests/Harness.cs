@@ -67,13 +67,13 @@ namespace CollabFab.Tests
         public string Button(string text) => PanelDriver.Rows(Panel).Select(r => PanelDriver.Value(r.Control)).First(v => v.StartsWith("[" + text + "]"));
 
         /// <summary>
-        /// Connects and waits until the identity preview is drawn and the server's units are in.
+        /// Connects and waits until the server's units are in: their snapshot replaces the tracked
+        /// units, the identity preview among them.
         /// </summary>
         public void Connect()
         {
             Click("Connect");
-            WaitFor(() => On("previews").Length == 1);
-            Thread.Sleep(300);
+            WaitFor(() => !Planner.WSC.GetTrackedUnits(new[] { Preview.Id }, true).Any());
         }
 
         public RhinoObject[] On(string layer) => Doc.Objects.Where(o => o.Attributes.LayerIndex == (Doc.Layers.FindName(layer)?.Index ?? -2)).ToArray();
