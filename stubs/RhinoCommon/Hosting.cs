@@ -99,12 +99,17 @@ namespace Rhino.Hosting
     }
 
     /// <summary>
+    /// The control of the row with that label.
+    /// </summary>
+    public static Control Row(Panel panel, string label) =>
+      Rows(panel).FirstOrDefault(r => r.Label == label).Control ?? throw new InvalidOperationException("No row labelled " + label);
+
+    /// <summary>
     /// A text box takes all the values as one text; a row of several controls takes one each.
     /// </summary>
     public static void Set(Panel panel, string label, params string[] values)
     {
-      var control = Rows(panel).FirstOrDefault(r => r.Label == label).Control
-        ?? throw new InvalidOperationException("No row labelled " + label);
+      var control = Row(panel, label);
       if (control is TextBox textBox)
       {
         textBox.Text = string.Join(" ", values);

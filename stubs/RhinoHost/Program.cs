@@ -41,7 +41,7 @@ while ((line = Console.ReadLine()) != null)
         var count = Enumerable.Range(1, rest.Length).Reverse().First(n => labels.Contains(string.Join(" ", rest.Take(n))));
         var label = string.Join(" ", rest.Take(count));
         panels.ForEach(p => PanelDriver.Set(p, label, rest.Skip(count).ToArray()));
-        panels.ForEach(p => Console.WriteLine(label + ": " + PanelDriver.Value(PanelDriver.Rows(p).First(r => r.Label == label).Control)));
+        panels.ForEach(p => Console.WriteLine(label + ": " + PanelDriver.Value(PanelDriver.Row(p, label))));
         break;
       case "Click":
         panels.ForEach(p => PanelDriver.Click(p, string.Join(" ", rest)));

@@ -62,7 +62,7 @@ namespace CollabFab.Tests
 
         public void Set(string label, params string[] values) => PanelDriver.Set(Panel, label, values);
         public void Click(string text) => PanelDriver.Click(Panel, text);
-        public string Row(string label) => PanelDriver.Value(PanelDriver.Rows(Panel).First(r => r.Label == label).Control);
+        public string Row(string label) => PanelDriver.Value(PanelDriver.Row(Panel, label));
         public string Button(string text) => PanelDriver.Rows(Panel).Select(r => PanelDriver.Value(r.Control)).First(v => v.StartsWith("[" + text + "]"));
 
         /// <summary>
