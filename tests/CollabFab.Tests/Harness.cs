@@ -75,7 +75,7 @@ namespace CollabFab.Tests
             WaitFor(() => !Planner.WSC.GetTrackedUnits(new[] { Preview.Id }, true).Any());
         }
 
-        public RhinoObject[] On(string layer) => Doc.Objects.Where(o => o.Attributes.LayerIndex == (Doc.Layers.FindName(layer)?.Index ?? -2)).ToArray();
+        public RhinoObject[] On(string layer) => Doc.Layers.FindName(layer) is { } found ? Doc.Objects.FindByLayer(found) : Array.Empty<RhinoObject>();
 
         public RhinoObject Preview => On("previews").Single();
 

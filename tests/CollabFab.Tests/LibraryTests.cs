@@ -14,11 +14,7 @@ namespace CollabFab.Tests
     /// </summary>
     public class LibraryTests
     {
-        private static Plane TurnedMovedPlane()
-        {
-            var plane = new Plane(new Point3d(650, -450, 900), new Vector3d(1, 1, 0), new Vector3d(0, 0.5, 1));
-            return plane;
-        }
+        private static Plane TurnedMovedPlane() => new Plane(new Point3d(650, -450, 900), new Vector3d(1, 1, 0), new Vector3d(0, 0.5, 1));
 
         private static void AssertSamePlane(Plane expected, Plane actual)
         {
