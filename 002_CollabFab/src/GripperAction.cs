@@ -34,10 +34,10 @@ namespace CollabFab
         }
 
         /// <summary>
-        /// Serializes with System.Text.Json, which ignores the Newtonsoft JsonProperty names, so
-        /// keys come out as the C# property names rather than finger_distance or robot_key.
+        /// Serializes with Newtonsoft, as the other messages do, so keys come out as the wire names
+        /// finger_distance, approach and robot_key.
         /// </summary>
-        public string ToJson() => System.Text.Json.JsonSerializer.Serialize(this);
+        public string ToJson() => JsonConvert.SerializeObject(this);
     }
     
 }

@@ -96,12 +96,12 @@ namespace CollabFab.Tests
         }
 
         [Fact]
-        public void GripperAction_JsonUsesPropertyNames()
+        public void GripperAction_JsonUsesWireNames()
         {
             var json = JObject.Parse(new GripperAction(0.04, 1) { FingerDistance = 0.04, RobotKey = 1 }.ToJson());
-            Assert.Equal(0.04, (double)json["FingerDistance"]!);
-            Assert.Equal(1, (int)json["RobotKey"]!);
-            Assert.Equal(0.0, (double)json["Approach"]!);
+            Assert.Equal(0.04, (double)json["finger_distance"]!);
+            Assert.Equal(1, (int)json["robot_key"]!);
+            Assert.Equal(0.0, (double)json["approach"]!);
         }
 
         [Fact]
