@@ -241,22 +241,28 @@ namespace CollabFabRH
 
         void OnMessage(object sender, MessageEventArgs e)
         {
-            try
+            // Messages come in on the socket's thread. They are handled on the UI thread, where the
+            // user's transforms run too, so the unit map and the document never change on two
+            // threads at once.
+            RhinoApp.InvokeOnUiThread((Action)(() =>
             {
-                var message = WsMessage.FromJson(e.Data);
-                if (message is null)
+                try
                 {
-                    RhinoApp.WriteLine("CollabFab WebSocket received an empty or invalid message.");
-                    return;
-                }
+                    var message = WsMessage.FromJson(e.Data);
+                    if (message is null)
+                    {
+                        RhinoApp.WriteLine("CollabFab WebSocket received an empty or invalid message.");
+                        return;
+                    }
 
-                HandleIncomingMessage(message);
-                RhinoApp.WriteLine("CollabFab WebSocket message type: " + message.Type);
-            }
-            catch (Exception ex)
-            {
-                RhinoApp.WriteLine("Error reading CollabFab WebSocket message: " + ex.Message);
-            }
+                    HandleIncomingMessage(message);
+                    RhinoApp.WriteLine("CollabFab WebSocket message type: " + message.Type);
+                }
+                catch (Exception ex)
+                {
+                    RhinoApp.WriteLine("Error reading CollabFab WebSocket message: " + ex.Message);
+                }
+            }));
         }
 
         private void HandleIncomingMessage(WsMessage message)
@@ -331,16 +337,16 @@ namespace CollabFabRH
                 .Select(o => o.Index);
 
             IEnumerable<RhinoObject> objs = rhDoc.Objects
-                .Where(o => layerIndices.Contains(o.Attributes.LayerIndex));
+                .Where(o => layerIndices.Contains(o.Attributes.LayerIndex)).ToArray();
 
             foreach (var item in objs)
             {
                 rhDoc.Objects.Delete(item, false, true);
                 rhDoc.Views.Redraw();
             }
-            // Deletes every instance definition in the document, including ones this client never
-            // made.
-            foreach (var idef in rhDoc.InstanceDefinitions)
+            // Deletes only the definitions of the objects deleted above, so the user's own blocks
+            // and the previews that are kept stay with their definitions.
+            foreach (var idef in objs.OfType<InstanceObject>().Select(o => o.InstanceDefinition).Distinct())
             {
                 rhDoc.InstanceDefinitions.Delete(idef);
             }
@@ -433,7 +439,12 @@ namespace CollabFabRH
                 // Units without dimensions are skipped because the box needs three extents.
                 // Dimensions must have at least three entries or the index throws.
                 if (updatedUnit is null || updatedUnit.Dimensions is null) continue;
-                _unitsByGuid[updatedUnit.Guid] = updatedUnit;
+                // Units drawn as previews are not tracked, so a redraw never puts them on the boxes
+                // layer and a move of one never goes out as a finalized edit.
+                if (layerName != "previews")
+                {
+                    _unitsByGuid[updatedUnit.Guid] = updatedUnit;
+                }
 
                 // Create a box
                 var plane = updatedUnit.Plane ?? Unit.PoseToPlane(updatedUnit.Pose).Value;
@@ -576,7 +587,7 @@ namespace CollabFabRH
             RhinoDoc rhDoc,
             string layerName = "boxes",
             System.Drawing.Color? layerColor = null,
-            bool locked = true)
+            bool locked = false)
         {
             var createdUnits = message.Units ?? Enumerable.Empty<Unit>();
             var unitArray = createdUnits.ToArray();
@@ -614,8 +625,9 @@ namespace CollabFabRH
             UnsubscribeTransformEvents();
             ConnectionChanged?.Invoke(this, false);
             // Reconnects only after an unexpected close. Disconnect clears the flag first, so a
-            // close the user asks for stays closed.
-            if (_userConnectRequested)
+            // close the user asks for stays closed. A failed attempt of a running loop closes its
+            // socket too; that loop goes on counting rather than starting again.
+            if (_userConnectRequested && (_reconnectCts is null || _reconnectTask.IsCompleted))
             {
                 StartReconnectLoop();
             }
@@ -672,7 +684,7 @@ namespace CollabFabRH
             _reconnectCts = new CancellationTokenSource();
             var token = _reconnectCts.Token;
 
-            Task.Run(() => TryReconnect(token), token);
+            _reconnectTask = Task.Run(() => TryReconnect(token), token);
         }
 
         private void CancelReconnect()
@@ -851,8 +863,8 @@ namespace CollabFabRH
             if (_socket is not null && _socket.IsAlive)
             {
                 _socket.Send(message.ToJson(false));
-                // Only finalized edits are written into the local map right away. Previews stay
-                // out of it until the server echoes them back.
+                // Only finalized edits are written into the local map. Previews stay out of it,
+                // their server echo included.
                 if (messageType == MessageType.FinalizationModification)
                 {
                     foreach (var unit in updatedUnits)
@@ -1120,6 +1132,7 @@ namespace CollabFabRH
         private bool _handlersAttached;
         private string _url;
         private CancellationTokenSource _reconnectCts;
+        private Task _reconnectTask = Task.CompletedTask;
         private bool _firstConnect = true;
         private readonly System.Collections.Generic.Dictionary<System.Guid, Unit> _unitsByGuid = new System.Collections.Generic.Dictionary<System.Guid, Unit>();
         private readonly Dictionary<uint, List<Unit>> _pendingTransformPreviews = new Dictionary<uint, List<Unit>>();

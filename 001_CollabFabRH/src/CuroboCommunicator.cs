@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using System.Timers;
 using CollabFab;
 using Eto.Drawing;
@@ -158,8 +159,15 @@ namespace CollabFabRH
             using (StringContent requestContent = new StringContent(callSend.ToJson(false), Encoding.UTF8, "application/json"))
             {
                 // Blocks the calling thread until the server answers; the two robots are queried
-                // one after the other.
-                HttpResponseMessage response = client.PostAsync(url, requestContent).GetAwaiter().GetResult();
+                // one after the other. A server that is down or does not answer in time counts as
+                // a failed call.
+                HttpResponseMessage response;
+                try {
+                    response = client.PostAsync(url, requestContent).GetAwaiter().GetResult();
+                } catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException) {
+                    RhinoApp.WriteLine($"Failed to connect to Curobo server for robot {robotKey}: {ex.Message}");
+                    return Reachability.Unchecked;
+                }
                 if (!response.IsSuccessStatusCode) {
                     RhinoApp.WriteLine($"Failed to connect to Curobo server for robot {robotKey}.");
                     return Reachability.Unchecked;

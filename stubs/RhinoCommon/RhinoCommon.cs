@@ -316,11 +316,11 @@ namespace Rhino.DocObjects.Tables
     }
 
     /// <summary>
-    /// A definition that an object still uses is kept, and false is returned.
+    /// As in Rhino, the objects that use the definition are deleted with it.
     /// </summary>
     public bool Delete(InstanceDefinition idef)
     {
-      if (_doc.Objects.Any(o => o is InstanceObject instance && instance.InstanceDefinition == idef)) return false;
+      foreach (var obj in _doc.Objects.Where(o => o is InstanceObject instance && instance.InstanceDefinition == idef)) _doc.Objects.Delete(obj, true, true);
       idef.IsDeleted = true;
       return true;
     }

@@ -28,6 +28,11 @@ namespace CollabFab.Tests
     {
         public static readonly string SettingsFile;
 
+        /// <summary>
+        /// Rhino's command line (the console here): what the plug-in wrote, so a test can wait for a line.
+        /// </summary>
+        private static readonly StringWriter CommandLine = new();
+
         static Harness()
         {
             // Local app data (XDG_DATA_HOME here) in a folder of the tests' own.
@@ -35,6 +40,7 @@ namespace CollabFab.Tests
             System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
             SettingsFile = Path.Combine(dataHome, "CollabFabRH", "panel-settings.json");
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
+            Console.SetOut(TextWriter.Synchronized(CommandLine));
         }
 
         public readonly int Port = FreePort();
@@ -66,13 +72,19 @@ namespace CollabFab.Tests
         public string Button(string text) => PanelDriver.Rows(Panel).Select(r => PanelDriver.Value(r.Control)).First(v => v.StartsWith("[" + text + "]"));
 
         /// <summary>
-        /// Connects and waits until the server's units are in: their snapshot replaces the tracked
-        /// units, the identity preview among them.
+        /// Connects and waits until the server's units are in: the client writes the snapshot's type
+        /// once it has drawn it.
         /// </summary>
         public void Connect()
         {
+            var snapshots = Snapshots();
             Click("Connect");
-            WaitFor(() => !Planner.WSC.GetTrackedUnits(new[] { Preview.Id }, true).Any());
+            WaitFor(() => Snapshots() > snapshots);
+        }
+
+        private static int Snapshots()
+        {
+            lock (Console.Out) return CommandLine.ToString().Split("CollabFab WebSocket message type: GetAllUnits").Length - 1;
         }
 
         public RhinoObject[] On(string layer) => Doc.Layers.FindName(layer) is { } found ? Doc.Objects.FindByLayer(found) : Array.Empty<RhinoObject>();

@@ -77,17 +77,20 @@ namespace CollabFab.Tests
             using var h = new Harness();
             var kept = new CollabFab.Unit { Guid = Guid.NewGuid(), Dimensions = new[] { 1.0, 2, 3 }, Pose = CollabFab.Unit.PlaneToPose(Plane.WorldXY) };
             h.Server.Units[kept.Guid] = kept;
+            h.Doc.Layers.Add("user", System.Drawing.Color.Black);
+            var block = h.Doc.InstanceDefinitions.Add("user block", string.Empty, Point3d.Origin, new Box(Plane.WorldXY, new Interval(0, 1), new Interval(0, 1), new Interval(0, 1)).ToBrep(), new Rhino.DocObjects.ObjectAttributes());
+            var userBlock = h.Doc.Objects.AddInstanceObject(block, Transform.Identity, new Rhino.DocObjects.ObjectAttributes { LayerIndex = 0 });
             h.Connect();
             Assert.Equal(("Connected", "[Disconnect] enabled", "[Submit] enabled", "[Delete] enabled", "[Restore] enabled"),
                 (h.Row("Status"), h.Button("Disconnect"), h.Button("Submit"), h.Button("Delete"), h.Button("Restore")));
-            Assert.Equal(new[] { "boxes", "previews", "removed" }, h.Doc.Layers.Select(l => l.Name));
+            Assert.Equal(new[] { "user", "boxes", "previews", "removed" }, h.Doc.Layers.Select(l => l.Name));
             Assert.Equal(System.Drawing.Color.Turquoise.ToArgb(), h.Preview.Attributes.ObjectColor.ToArgb());
             Harness.AssertAt(new Point3d(650, -450, 900), Harness.Origin(h.Preview));
             Harness.WaitFor(() => h.On("boxes").Any(o => o.Id == kept.Guid));
 
             h.Click("Disconnect");
             Assert.Equal(("Disconnected", "[Connect] enabled", "[Submit] disabled"), (h.Row("Status"), h.Button("Connect"), h.Button("Submit")));
-            Assert.Empty(h.Doc.Objects);
+            Assert.Equal(new[] { userBlock }, h.Doc.Objects.Select(o => o.Id));
         }
 
         [Fact]
@@ -126,6 +129,7 @@ namespace CollabFab.Tests
             Harness.AssertAt(new Point3d(600, -400, 900), Harness.Origin(box));
             Assert.Equal(System.Drawing.Color.Orange.ToArgb(), box.Attributes.ObjectColor.ToArgb());
             Assert.Contains(box, h.On("boxes"));
+            Assert.False(h.Doc.Layers.FindName("boxes").IsLocked);
 
             unit.Pose = CollabFab.Unit.PlaneToPose(new Plane(new Point3d(0, 0, 100), Vector3d.ZAxis));
             h.Send(new CollabFab.Message { Type = CollabFab.MessageType.FinalizationModification, Units = new[] { unit } });
@@ -201,6 +205,10 @@ namespace CollabFab.Tests
             h.Set("Other Offset", "-2000");
             h.Move(h.Preview, 0, 0, 0);
             Assert.Equal(CollabFab.Reachability.Unchecked, h.Planner.Reachability);
+            h.Set("Other Offset", "-155");
+            h.Set("Curobo URL", "http://127.0.0.1:1/robot1");
+            h.Move(h.Preview, 0, 0, 0);
+            Assert.Equal(CollabFab.Reachability.PartialReach, h.Planner.Reachability);
         }
 
         [Fact]
@@ -247,7 +255,11 @@ namespace CollabFab.Tests
             var unit = h.Submit();
             h.Send(new CollabFab.Message { Type = CollabFab.MessageType.remove, Units = new[] { new CollabFab.Unit { Guid = unit.Guid } } });
             Harness.WaitFor(() => h.Doc.Objects.FindId(unit.Guid) is null);
+            var preview = new CollabFab.Unit { Guid = Guid.NewGuid(), Dimensions = new[] { 1.0, 1, 1 }, Pose = unit.Pose };
+            h.Send(new CollabFab.Message { Type = CollabFab.MessageType.PreviewModification, Units = new[] { preview } });
+            Harness.WaitFor(() => h.On("previews").Any(o => o.Id == preview.Guid));
             h.Set("Show Removed", "true");
+            Assert.Equal(preview.Guid, h.On("previews").Single().Id);
             var removed = Assert.Single(h.On("removed"));
             Assert.Equal((unit.Guid, System.Drawing.Color.Gray.ToArgb()), (removed.Id, removed.Attributes.ObjectColor.ToArgb()));
             h.Set("Show Removed", "false");
