@@ -1,10 +1,7 @@
-using System.Text.Json.Serialization;
-
 using System;
 
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace CollabFab
 {

@@ -1,4 +1,3 @@
-using Rhino;
 using Rhino.UI;
 
 namespace CollabFab

@@ -1,11 +1,4 @@
-using System.Drawing;
-
-using Rhino;
-using Rhino.Commands;
-using Rhino.Geometry;
-using Rhino.Input;
 using Rhino.PlugIns;
-using Rhino.Runtime;
 using Rhino.UI;
 
 namespace CollabFabRH;

@@ -1,10 +1,6 @@
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
-using Rhino.Geometry;
-using Rhino.UI;
-using static System.Runtime.InteropServices.JavaScript.JSType;
-using Transform = Rhino.Geometry.Transform;
 
 namespace CollabFabRH
 {

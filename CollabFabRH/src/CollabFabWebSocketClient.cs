@@ -1,4 +1,3 @@
-using Eto.Forms;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -9,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.Display;
 using Rhino.Geometry;
 using CollabFab;
 using WebSocketSharp;

@@ -1,17 +1,7 @@
 using System;
 using System.IO;
-using Eto.Forms;
-using Eto.Drawing;
 using Rhino;
-using Rhino.Display;
-using Rhino.Geometry;
-using Rhino.UI;
-using WebSocketSharp;
-using CollabFab;
-using Eto.Forms.ThemedControls;
 using System.Text.Json;
-using System.Net.Sockets;
-using Newtonsoft.Json.Linq;
 
 namespace CollabFabRH
 {
