@@ -477,7 +477,7 @@ namespace CollabFabRH
         {
             // ConnectionChanged can be raised off the UI thread by the socket client, and Eto
             // controls must be touched only on the UI thread.
-            RhinoApp.InvokeOnUiThread((Action)(() =>
+            RhinoApp.InvokeOnUiThread(() =>
             {
                 _connectButton.Text = connected ? "Disconnect" : "Connect";
                 _statusLabel.Text = connected ? "Connected" : "Disconnected";
@@ -486,7 +486,7 @@ namespace CollabFabRH
                 _submitButton.Enabled = connected;
                 _deleteButton.Enabled = connected;
                 _restoreButton.Enabled = connected;
-            }));
+            });
         }
         private void OnCuroboUrlChanged(object sender, EventArgs e)
         {
@@ -518,14 +518,14 @@ namespace CollabFabRH
         {
             _previewDimensionsValue =
             [
-                (double)_previewWidthStepper.Value,
-                (double)_previewDepthStepper.Value,
-                (double)_previewHeightStepper.Value
+                _previewWidthStepper.Value,
+                _previewDepthStepper.Value,
+                _previewHeightStepper.Value
             ];
             _previewOriginValue = new Point3d(
-                (double)_previewOriginXStepper.Value,
-                (double)_previewOriginYStepper.Value,
-                (double)_previewOriginZStepper.Value);
+                _previewOriginXStepper.Value,
+                _previewOriginYStepper.Value,
+                _previewOriginZStepper.Value);
         }
         private void OnVisualizeCheckedChanged(object sender, EventArgs e)
         {
@@ -535,23 +535,23 @@ namespace CollabFabRH
         private void OnStartValueChanged(object sender, EventArgs e)
         {
             // Start is kept as a list of one element taken from the single stepper.
-            _startValue = [(double)_startStepper.Value];
+            _startValue = [_startStepper.Value];
         }
         private void OnCuroboScaleChanged(object sender, EventArgs e)
         {
-            _curoboScaleValue = (double)_curoboScaleStepper.Value;
+            _curoboScaleValue = _curoboScaleStepper.Value;
         }
         private void OnVisualScaleChanged(object sender, EventArgs e)
         {
-            _visualScaleValue = (double)_visualScaleStepper.Value;
+            _visualScaleValue = _visualScaleStepper.Value;
         }
         private void OnSelectedRobotOffsetChanged(object sender, EventArgs e)
         {
-            _selectedRobotOffsetValue = (double)_selectedRobotOffsetStepper.Value;
+            _selectedRobotOffsetValue = _selectedRobotOffsetStepper.Value;
         }
         private void OnOtherRobotOffsetChanged(object sender, EventArgs e)
         {
-            _otherRobotOffsetValue = (double)_otherRobotOffsetStepper.Value;
+            _otherRobotOffsetValue = _otherRobotOffsetStepper.Value;
         }
         private void OnBroadcastRobotSimCheckedChanged(object sender, EventArgs e)
         {

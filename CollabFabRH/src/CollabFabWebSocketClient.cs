@@ -242,7 +242,7 @@ namespace CollabFabRH
             // Messages come in on the socket's thread. They are handled on the UI thread, where the
             // user's transforms run too, so the unit map and the document never change on two
             // threads at once.
-            RhinoApp.InvokeOnUiThread((Action)(() =>
+            RhinoApp.InvokeOnUiThread(() =>
             {
                 try
                 {
@@ -260,7 +260,7 @@ namespace CollabFabRH
                 {
                     RhinoApp.WriteLine("Error reading CollabFab WebSocket message: " + ex.Message);
                 }
-            }));
+            });
         }
 
         private void HandleIncomingMessage(WsMessage message)
