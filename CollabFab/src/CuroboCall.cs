@@ -175,7 +175,7 @@ namespace CollabFab
         {
             // A request always carries Reachability.Unset and no robot motion, so a receiver can
             // tell it from a response by MessageType alone.
-            var cm = new CuroboCall
+            return new CuroboCall
             {
                 MessageType = MessageType.CuroboCall,
                 Targets = targets,
@@ -188,7 +188,6 @@ namespace CollabFab
                 Reachability = Reachability.Unset,
                 RobotMotion = null
             };
-            return cm;
         }
 
         /// <summary>
@@ -199,7 +198,7 @@ namespace CollabFab
             // Start is taken from the first configuration of the computed motion; an empty motion
             // leaves Start null rather than throwing. Dimensions, scales and the velocity,
             // acceleration and jerk profiles stay unset here.
-            var cm = new CuroboCall
+            return new CuroboCall
             {
                 MessageType = MessageType.CuroboResponse,
                 Targets = null,
@@ -209,7 +208,6 @@ namespace CollabFab
                 Reachability = reachability,
                 RobotMotion = robotMotion
             };
-            return cm;
         }
     }
 }

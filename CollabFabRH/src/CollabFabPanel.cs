@@ -434,8 +434,7 @@ namespace CollabFabRH
             };
             // The whole batch goes out as one remove message, so every selected unit is removed
             // together.
-            var json = msg.ToJson(true);
-            _client.Send(json);
+            _client.Send(msg.ToJson(true));
         }
         /// <summary>
         /// Restoring, including which selected objects qualify, is left to the client; the designer

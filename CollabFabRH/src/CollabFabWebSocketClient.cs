@@ -474,7 +474,7 @@ namespace CollabFabRH
                 var baseBrep = baseBox.ToBrep();
                 // Definitions are keyed by unit Guid. An existing one has its geometry replaced,
                 // so changed dimensions reach every instance.
-                var instanceDefinition = rhDoc.InstanceDefinitions.Find(updatedUnit.Guid.ToString());
+                var instanceDefinition = rhDoc.InstanceDefinitions.Find(instanceDefinitionName);
                 if (instanceDefinition is null)
                 {
                     var instanceDefinitionIndex = rhDoc.InstanceDefinitions.Add(
@@ -795,8 +795,7 @@ namespace CollabFabRH
 
                 // Edits go on a clone, so the tracked unit stays unchanged until the server
                 // confirms or a finalization is sent.
-                var previous = _unitsByGuid.TryGetValue(unitGuid, out var temp) ? CloneUnitForUpdate(temp) : new Unit{Guid = unitGuid};
-                var modifiedUnit = previous;
+                var modifiedUnit = _unitsByGuid.TryGetValue(unitGuid, out var trackedUnit) ? CloneUnitForUpdate(trackedUnit) : new Unit{Guid = unitGuid};
                 if (stagedMessageType == MessageType.PreviewModification)
                 {
                     modifiedUnit.Designer = identity?.DesignerName ?? modifiedUnit.Designer;
@@ -933,7 +932,7 @@ namespace CollabFabRH
             var instanceDefinitionName = unit.Guid.ToString();
             var baseBox = new Box(CollabFabPanel.BaseTransformPlane, dims[0], dims[1], dims[2]);
             var baseBrep = baseBox.ToBrep();
-            var instanceDefinition = rhDoc.InstanceDefinitions.Find(unit.Guid.ToString());
+            var instanceDefinition = rhDoc.InstanceDefinitions.Find(instanceDefinitionName);
             if (instanceDefinition is null)
             {
                 var instanceDefinitionIndex = rhDoc.InstanceDefinitions.Add(
@@ -1034,10 +1033,9 @@ namespace CollabFabRH
 
         private static double[] GetCameraPose()
         {
-            var rhDoc = RhinoDoc.ActiveDoc;
-            var vx = rhDoc.Views.ActiveView.ActiveViewport;
-            vx.GetCameraFrame(out var cpos);
-            return Unit.PlaneToPose(cpos);
+            var viewport = RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport;
+            viewport.GetCameraFrame(out var cameraFrame);
+            return Unit.PlaneToPose(cameraFrame);
         }
 
         private static Unit CloneUnitForUpdate(Unit unit)
@@ -1132,7 +1130,7 @@ namespace CollabFabRH
         private CancellationTokenSource _reconnectCts;
         private Task _reconnectTask = Task.CompletedTask;
         private bool _firstConnect = true;
-        private readonly System.Collections.Generic.Dictionary<System.Guid, Unit> _unitsByGuid = new System.Collections.Generic.Dictionary<System.Guid, Unit>();
+        private readonly Dictionary<Guid, Unit> _unitsByGuid = new Dictionary<Guid, Unit>();
         private readonly Dictionary<uint, List<Unit>> _pendingTransformPreviews = new Dictionary<uint, List<Unit>>();
         private readonly Dictionary<uint, MessageType> _pendingTransformTypes = new Dictionary<uint, MessageType>();
         private readonly Dictionary<int, CuroboCall> _robotMotion = new Dictionary<int, CuroboCall>();

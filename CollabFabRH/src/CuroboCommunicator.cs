@@ -196,11 +196,10 @@ namespace CollabFabRH
 
         private static Plane ApplyEndEffectorOffset(Plane plane, double endEffectorOffset)
         {
-            Plane offsetPlane = plane;
             // Moves the origin along the plane's own Z axis; a negative offset such as -273 pulls
             // the target 273 units back against Z.
-            offsetPlane.Origin += offsetPlane.ZAxis * endEffectorOffset;
-            return offsetPlane;
+            plane.Origin += plane.ZAxis * endEffectorOffset;
+            return plane;
         }
 
         private void ResetBackgroundColor(object sender, ElapsedEventArgs e) {
