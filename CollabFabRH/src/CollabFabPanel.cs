@@ -44,8 +44,8 @@ namespace CollabFabRH
         }
 
         private readonly TextBox _urlTextBox;
-        private readonly TextBox _curoboCallUrl;
-        private readonly TextBox _secondCuroboCallUrl;
+        private readonly TextBox _curoboUrlTextBox;
+        private readonly TextBox _secondCuroboUrlTextBox;
         private readonly TextBox _designerTextBox;
         private readonly ColorPicker _designerColorPicker;
         private readonly NumericStepper _previewWidthStepper;
@@ -191,8 +191,8 @@ namespace CollabFabRH
             _selectedRobotOffsetValue = _settings.SelectedRobotOffset ?? _selectedRobotOffsetValue;
             _otherRobotOffsetValue = _settings.OtherRobotOffset ?? _otherRobotOffsetValue;
             _urlTextBox = new TextBox { Text = _settings.WebSocketUrl ?? "wss://sync.example" };
-            _curoboCallUrl = new TextBox { Text = _curoboUrlValue };
-            _secondCuroboCallUrl = new TextBox { Text = _secondCuroboUrlValue };
+            _curoboUrlTextBox = new TextBox { Text = _curoboUrlValue };
+            _secondCuroboUrlTextBox = new TextBox { Text = _secondCuroboUrlValue };
             _designerTextBox = new TextBox { Text = _designerNameValue };
             // Starts from _designerColorValue; the picker's ValueChanged handler is not attached yet.
             _designerColorPicker = new ColorPicker { Value = Eto.Drawing.Color.FromArgb(_designerColorValue.ToArgb()) };
@@ -227,8 +227,8 @@ namespace CollabFabRH
             _robotKeyDropDown.SelectedIndex = _selectedRobotKeyValue;
             // Handlers are attached after every control has its starting value, so building the
             // controls does not overwrite the backing fields.
-            _curoboCallUrl.TextChanged += OnCuroboUrlChanged;
-            _secondCuroboCallUrl.TextChanged += OnSecondCuroboUrlChanged;
+            _curoboUrlTextBox.TextChanged += OnCuroboUrlChanged;
+            _secondCuroboUrlTextBox.TextChanged += OnSecondCuroboUrlChanged;
             _designerTextBox.TextChanged += OnDesignerTextChanged;
             _designerColorPicker.ValueChanged += OnDesignerColorChanged;
             _previewWidthStepper.ValueChanged += OnPreviewDefaultsChanged;
@@ -295,8 +295,8 @@ namespace CollabFabRH
                 "Curobo",
                 CreateFieldRows(
                     ("Robot Tags", _tagsLabel),
-                    ("Curobo URL", _curoboCallUrl),
-                    ("Second URL", _secondCuroboCallUrl),
+                    ("Curobo URL", _curoboUrlTextBox),
+                    ("Second URL", _secondCuroboUrlTextBox),
                     ("Robot", _robotKeyDropDown),
                     ("Visualize / Broadcast", new StackLayout
                     {
@@ -333,7 +333,7 @@ namespace CollabFabRH
             {
                 URL = CuroboUrl,
                 Panel = this,
-                WSC = _client,
+                WebSocketClient = _client,
                 Start = Start,
                 Visualize = Visualize,
                 CuroboScale = CuroboScale,
@@ -350,8 +350,8 @@ namespace CollabFabRH
         {
             if (disposing)
             {
-                _curoboCallUrl.TextChanged -= OnCuroboUrlChanged;
-                _secondCuroboCallUrl.TextChanged -= OnSecondCuroboUrlChanged;
+                _curoboUrlTextBox.TextChanged -= OnCuroboUrlChanged;
+                _secondCuroboUrlTextBox.TextChanged -= OnSecondCuroboUrlChanged;
                 _designerTextBox.TextChanged -= OnDesignerTextChanged;
                 _designerColorPicker.ValueChanged -= OnDesignerColorChanged;
                 _previewWidthStepper.ValueChanged -= OnPreviewDefaultsChanged;
@@ -490,11 +490,11 @@ namespace CollabFabRH
         private void OnCuroboUrlChanged(object sender, EventArgs e)
         {
             // Text is trimmed and a null becomes an empty string, so the stored URL is never null.
-            _curoboUrlValue = _curoboCallUrl.Text?.Trim() ?? string.Empty;
+            _curoboUrlValue = _curoboUrlTextBox.Text?.Trim() ?? string.Empty;
         }
         private void OnSecondCuroboUrlChanged(object sender, EventArgs e)
         {
-            _secondCuroboUrlValue = _secondCuroboCallUrl.Text?.Trim() ?? string.Empty;
+            _secondCuroboUrlValue = _secondCuroboUrlTextBox.Text?.Trim() ?? string.Empty;
         }
         private void OnDesignerTextChanged(object sender, EventArgs e)
         {

@@ -89,13 +89,13 @@ namespace CollabFabRH
             string[] layerNames = { "boxes", "previews", "removed" };
             foreach (string layerName in layerNames)
             {
-                var newLayer = RhinoDoc.ActiveDoc.Layers.FindName(layerName);
-                if (newLayer == null)
+                var layer = RhinoDoc.ActiveDoc.Layers.FindName(layerName);
+                if (layer == null)
                 {
                     RhinoDoc.ActiveDoc.Layers.Add(layerName, Color.Black);
-                    newLayer = RhinoDoc.ActiveDoc.Layers.FindName(layerName);
+                    layer = RhinoDoc.ActiveDoc.Layers.FindName(layerName);
                 }
-                newLayer.IsLocked = false;
+                layer.IsLocked = false;
             }
 
             // A different URL tears down the old socket. Disconnect clears the connect-requested
@@ -431,7 +431,7 @@ namespace CollabFabRH
             var identity = GetPreviewIdentitySnapshot();
             // Clears every object on the previews layer before drawing, so only the latest preview
             // batch is shown.
-            ValidateObjectLayerName(message, rhDoc, layerName);
+            ClearPreviewsLayer(message, rhDoc, layerName);
             foreach (var updatedUnit in unitArray)
             {
                 // Units without dimensions are skipped because the box needs three extents.
@@ -589,7 +589,7 @@ namespace CollabFabRH
         {
             var createdUnits = message.Units ?? Enumerable.Empty<Unit>();
             var unitArray = createdUnits.ToArray();
-            ValidateObjectLayerName(message, rhDoc, layerName);
+            ClearPreviewsLayer(message, rhDoc, layerName);
             foreach (var createdUnit in unitArray)
             {
                 if (createdUnit is null || createdUnit.Dimensions is null) continue;
@@ -599,7 +599,7 @@ namespace CollabFabRH
             rhDoc.Views.ActiveView.Redraw();
         }
 
-        private void ValidateObjectLayerName(WsMessage message, RhinoDoc rhDoc, string layerName)
+        private void ClearPreviewsLayer(WsMessage message, RhinoDoc rhDoc, string layerName)
         {
             if (layerName == "previews")
             {

@@ -30,7 +30,7 @@ namespace CollabFabRH
         public double VisualScale { get; set; } = 1.0;
         public Reachability Reachability { get; set; } = Reachability.Unchecked;
         public List<string> RobotMotionCSV { get; set; } = new();
-        internal CollabFabWebSocketClient WSC { get; set; } = null;
+        internal CollabFabWebSocketClient WebSocketClient { get; set; } = null;
         public bool BroadcastSimulation { get; set; } = false;
         public int BroadcastRobotTag { get; set; } = -1;
 
@@ -94,12 +94,12 @@ namespace CollabFabRH
                 RobotMotionCSV = new List<string>();
             }
 
-            if (BroadcastSimulation && (WSC?.IsConnected ?? false) && robotMotions.Count > 0) {
+            if (BroadcastSimulation && (WebSocketClient?.IsConnected ?? false) && robotMotions.Count > 0) {
                 Message message = new Message {
                     Type = MessageType.SimulatedCommand,
                     RobotMotion = robotMotions
                 };
-                WSC.Send(message.ToJson(false));
+                WebSocketClient.Send(message.ToJson(false));
             }
 
             if (Reachability == Reachability.Reachable) {
@@ -109,9 +109,9 @@ namespace CollabFabRH
 
                 // A new one-shot timer per success; after 2000 ms the panel colour returns to the
                 // dark default.
-                Timer debounceTimer = new Timer(2000) { AutoReset = false };
-                debounceTimer.Elapsed += ResetBackgroundColor;
-                debounceTimer.Start();
+                Timer resetTimer = new Timer(2000) { AutoReset = false };
+                resetTimer.Elapsed += ResetBackgroundColor;
+                resetTimer.Start();
             } else {
                 // A partial result still clears the CSV even though the selected robot's motion
                 // may have been kept above.
@@ -142,7 +142,7 @@ namespace CollabFabRH
             // own final axes from its previous reachable call are used, falling back to LastAxes
             // only if the key is missing.
             IEnumerable<double> start = Start.Count == 1
-                ? (_lastAxesByRobot.TryGetValue(robotKey, out double[]? key) ? key.ToList() : LastAxes.ToList())
+                ? (_lastAxesByRobot.TryGetValue(robotKey, out double[]? robotLastAxes) ? robotLastAxes.ToList() : LastAxes.ToList())
                 : Start;
 
             CuroboCall callSend = CuroboCall.ComputeRequest(
@@ -203,9 +203,9 @@ namespace CollabFabRH
         }
 
         private void ResetBackgroundColor(object sender, ElapsedEventArgs e) {
-            Timer? debounceTimer = (Timer)sender;
+            Timer? resetTimer = (Timer)sender;
             // Detaching the handler lets the one-shot timer be released after it fires.
-            debounceTimer.Elapsed -= ResetBackgroundColor;
+            resetTimer.Elapsed -= ResetBackgroundColor;
             if (Panel != null) {
                 RhinoApp.InvokeOnUiThread(() => Panel.BackgroundColor = Color.FromArgb(50, 50, 50, 255));
             }

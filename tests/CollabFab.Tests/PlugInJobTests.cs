@@ -144,7 +144,7 @@ namespace CollabFab.Tests
             h.Send(new CollabFab.Message { Type = CollabFab.MessageType.Restore, Units = new[] { new CollabFab.Unit { Guid = unit.Guid } } });
             Harness.WaitFor(() => h.On("boxes").Any(o => o.Id == unit.Guid));
 
-            var client = h.Planner.WSC;
+            var client = h.Planner.WebSocketClient;
             h.Send(new CollabFab.Message { Type = CollabFab.MessageType.RobotMotion, RobotMotion = new() { [1] = CollabFab.CuroboCall.ComputeResponse(new() { new[] { 0.1 } }, CollabFab.Reachability.Reachable) } });
             h.Send(new CollabFab.Message { Type = CollabFab.MessageType.AxesSet, RobotCurrentAxes = new() { [0] = new() { 0.2 } } });
             h.Send(new CollabFab.Message { Type = CollabFab.MessageType.AxesSet, RobotCurrentAxes = new() { [1] = new() { 0.3 } } });
